@@ -1,0 +1,10 @@
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
+namespace IxlaVan
+{
+    /// <summary>
+    /// Visual variants offered for launcher buttons.
+    /// </summary>
+    internal enum ButtonKind { Primary, Ghost, Link, Window }
+}
