@@ -895,7 +895,7 @@ namespace IxlaVan
                 f.ShowNewFolderButton = true;
                 string last = Installer.LastDir();
                 // Suggests the last install folder, otherwise a Games folder on the system drive.
-                f.SelectedPath = last ?? Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Games");
+                f.SelectedPath = last ?? Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar), "Games");
                 if (f.ShowDialog(this) != DialogResult.OK) return;
                 // The chosen folder is mapped to the actual install target before validation, so
                 // the message and Paths.Root use that target.

@@ -11,6 +11,33 @@ using System.Windows.Forms;
 
 namespace IxlaVan
 {
+    static class Program
+    {
+        [STAThread]
+        internal static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Updater.FinishSelfUpdate();
+            // --snapshot FILE.png: draw the window with fixed data to FILE.png, show nothing.
+            string snapshot = args.Length == 2 && args[0] == "--snapshot" ? Path.GetFullPath(args[1]) : null;
+            Directory.SetCurrentDirectory(Paths.Root);
+            if (snapshot != null)
+            {
+                using (LauncherForm f = new LauncherForm(true)) f.SaveSnapshot(snapshot);
+                return;
+            }
+            Application.Run(new LauncherForm(false));
+        }
+
+        // Runs inside catch blocks, so it must never throw.
+        public static void Log(Exception ex)
+        {
+            try { File.AppendAllText(Path.Combine(Paths.ExeDir, "launcher.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + ex + Environment.NewLine); }
+            catch { }
+        }
+    }
+
     // ============================================================
     //  Paths — every file the game client needs lives UNDER the
     //  install root, so the launcher can sit anywhere (Desktop,
