@@ -358,7 +358,7 @@ namespace IxlaVan
         {
             if (rel.Length == 0 || Path.IsPathRooted(rel)) return false;
 
-            string root = Path.GetFullPath(Paths.Root).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(Paths.Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full;
             try { full = Path.GetFullPath(Path.Combine(root, rel)); }
             catch (ArgumentException) { return false; }
