@@ -28,6 +28,8 @@ namespace IxlaVan
                 return;
             }
             Application.Run(new LauncherForm(false));
+            // The game tunnel's threads may keep the process alive: let the closed window go now.
+            Application.Exit();
         }
 
         // Runs inside catch blocks, so it must never throw.
