@@ -18,7 +18,9 @@ www=$run/www
 rm -rf "$www"
 cp -r "$here/site" "$www"
 files=$www/launcher/files
-mcs -nologo -out:"$files/ZuOnline.exe" "$here/ZuOnline.cs"
+# Built once, so the published client stays the same from one start to the next.
+[ "$run/ZuOnline.exe" -nt "$here/ZuOnline.cs" ] || mcs -nologo -out:"$run/ZuOnline.exe" "$here/ZuOnline.cs"
+cp "$run/ZuOnline.exe" "$files/"
 for r in data ltb dtx lto pk_ltb pk_dtx; do echo "stand-in game data $r" > "$files/$r.rez"; done
 {
   echo "#version ${IXLAVAN_VERSION:-1.0.9}"
