@@ -9,12 +9,10 @@ namespace IxlaVan
     // "?" button: one line per reason the game might not start.
     internal class SystemCheckForm : Form
     {
-        private readonly LauncherConfig cfg;
         private readonly Label lblLines;
 
         public SystemCheckForm(LauncherConfig cfg)
         {
-            this.cfg = cfg;
             SuspendLayout();
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -41,7 +39,7 @@ namespace IxlaVan
             {
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate
                 {
-                    Run(this.cfg, delegate(string line)
+                    Run(cfg, delegate(string line)
                     {
                         // The dialog may be closed while the checks still run.
                         if (IsDisposed || !IsHandleCreated) return;
