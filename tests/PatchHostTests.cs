@@ -32,42 +32,36 @@ namespace IxlaVan.Tests
         [Fact]
         public void UpdateCheckFetchesOnlyWhatDiffers()
         {
-            string root = Paths.Root;
+            using (new TempRoot())
             using (Site site = new Site())
-                try
-                {
-                    Paths.Root = Temp.Dir();
-                    Temp.Write(Path.Combine(Paths.Root, "same.rez"), "same");
-                    Temp.Write(Path.Combine(Paths.Root, "old.rez"), "old");
-                    site.Publish("2.0", "same.rez", "same", "old.rez", "new");
-                    Updater u = new Updater(site.Url);
-                    u.Check(false, delegate { });
-                    Assert.Single(u.Pending);
-                    u.Download(delegate { });
-                    Assert.Equal("new", File.ReadAllText(Path.Combine(Paths.Root, "old.rez")));
-                    Assert.Equal(0, site.Count("launcher/files/same.rez"));
-                    Assert.Equal("2.0", Updater.LocalVersion);
+            {
+                Temp.Write(Path.Combine(Paths.Root, "same.rez"), "same");
+                Temp.Write(Path.Combine(Paths.Root, "old.rez"), "old");
+                site.Publish("2.0", "same.rez", "same", "old.rez", "new");
+                Updater u = new Updater(site.Url);
+                u.Check(false, delegate { });
+                Assert.Single(u.Pending);
+                u.Download(delegate { });
+                Assert.Equal("new", File.ReadAllText(Path.Combine(Paths.Root, "old.rez")));
+                Assert.Equal(0, site.Count("launcher/files/same.rez"));
+                Assert.Equal("2.0", Updater.LocalVersion);
 
-                    site.Publish("3.0", "../outside.rez", "x");
-                    Assert.Throws<IOException>(() => new Updater(site.Url).Check(false, delegate { }));
-                }
-                finally { Paths.Root = root; }
+                site.Publish("3.0", "../outside.rez", "x");
+                Assert.Throws<IOException>(() => new Updater(site.Url).Check(false, delegate { }));
+            }
         }
 
         [Fact]
         public void LauncherSettingsAreKeptInLauncherIni()
         {
-            string root = Paths.Root;
-            try
+            using (new TempRoot())
             {
-                Paths.Root = Temp.Dir();
                 new LauncherConfig { ServerHost = "127.0.0.2", SelectedServer = 1, CloseOnPlay = false }.Save();
                 LauncherConfig c = LauncherConfig.Load();
                 Assert.Equal("127.0.0.2", c.ServerHost);
                 Assert.Equal(1, c.SelectedServer);
                 Assert.False(c.CloseOnPlay);
             }
-            finally { Paths.Root = root; }
         }
     }
 }

@@ -27,10 +27,8 @@ namespace IxlaVan.Tests
         [Fact]
         public void SaveWritesThePlayerAndLauncherSettings()
         {
-            string root = Paths.Root;
-            try
+            using (new TempRoot())
             {
-                Paths.Root = Temp.Dir();
                 Temp.Write(Path.Combine(Paths.Root, "Profiles", "player.ini"), "[display]\r\nScreenType=1\r\nScreenDepth=32\r\nTextureDetialType=2\r\nFxLOD=2\r\nFxDistance=2\r\nAntiAliased=2\r\n");
                 LauncherConfig cfg = LauncherConfig.Load();
                 DialogResult result;
@@ -60,7 +58,6 @@ namespace IxlaVan.Tests
                 Assert.Equal("1", launcher.Get("launcher", "Borderless", "?"));
                 Assert.Equal("0", launcher.Get("launcher", "CloseOnPlay", "?"));
             }
-            finally { Paths.Root = root; }
         }
     }
 }

@@ -28,6 +28,14 @@ namespace IxlaVan.Tests
         }
     }
 
+    // Points Paths.Root at a fresh temporary folder until disposed.
+    sealed class TempRoot : IDisposable
+    {
+        readonly string saved = Paths.Root;
+        public TempRoot() { Paths.Root = Temp.Dir(); }
+        public void Dispose() { Paths.Root = saved; }
+    }
+
     // A patch host on a free loopback port, serving a temporary folder and recording each request.
     sealed class Site : IDisposable
     {

@@ -9,10 +9,8 @@ namespace IxlaVan.Tests
         [Fact]
         public void ReportsAMissingClientAndADisplayFix()
         {
-            string root = Paths.Root;
-            try
+            using (new TempRoot())
             {
-                Paths.Root = Temp.Dir();
                 Temp.Write(Path.Combine(Paths.Root, "Profiles", "player.ini"), "[display]\r\nScreenWidth=123\r\nScreenHeight=45\r\n");
                 List<string> lines = new List<string>();
                 SystemCheckForm.Run(new LauncherConfig { ServerHost = "127.0.0.3" }, lines.Add);
@@ -21,7 +19,6 @@ namespace IxlaVan.Tests
                 Assert.Contains("offline", lines[3]);
                 Assert.StartsWith("Server list: not available", lines[lines.Count - 1]);
             }
-            finally { Paths.Root = root; }
         }
     }
 }
