@@ -25,6 +25,12 @@ namespace IxlaVan
             return ServerList.Ping(new Uri(baseUrl).Host, GamePort);
         }
 
+        // Ping of a listed server, as the server list and the system check show it.
+        public static int Ping(string host, string baseUrl, GameServer s)
+        {
+            return Needed(host, s.Ip) ? Status(baseUrl) : ServerList.Ping(s.Ip, s.Port);
+        }
+
         public static int LoginPing(string host, string baseUrl)
         {
             return Needed(host, "127.0.0.1") ? Status(baseUrl) : ServerList.Ping(host, GamePort);

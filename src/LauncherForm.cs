@@ -764,7 +764,7 @@ namespace IxlaVan
             ThreadPool.QueueUserWorkItem(delegate
             {
                 foreach (GameServer s in list)
-                    s.PingMs = GameTunnel.Needed(cfg.ServerHost, s.Ip) ? GameTunnel.Status(cfg.BaseUrl) : ServerList.Ping(s.Ip, s.Port);
+                    s.PingMs = GameTunnel.Ping(cfg.ServerHost, cfg.BaseUrl, s);
             });
         }
 

@@ -85,7 +85,7 @@ namespace IxlaVan
             catch (Exception ex) { report("Server list: not available (" + ex.Message + ")"); return; }
             foreach (GameServer s in list)
             {
-                s.PingMs = GameTunnel.Needed(host, s.Ip) ? GameTunnel.Status(cfg.BaseUrl) : ServerList.Ping(s.Ip, s.Port);
+                s.PingMs = GameTunnel.Ping(host, cfg.BaseUrl, s);
                 report("Server " + s.Name + ": " + s.StatusText);
             }
         }
