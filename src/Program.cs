@@ -260,7 +260,8 @@ namespace IxlaVan
 
     // ============================================================
     //  Auto-updater — syncs the game folder against the manifest.
-    //  manifest line: "<sha1>\t<size>\t<relative path>"
+    //  manifest line: "<sha1>\t<size>\t<relative path>", signed
+    //  by the publisher in launcher/manifest.sig.
     // ============================================================
     class ManifestEntry { public string Sha1, Path; public long Size; }
 
@@ -286,6 +287,10 @@ namespace IxlaVan
                 return File.Exists(f) ? File.ReadAllText(f).Trim() : "original";
             }
         }
+
+        // The publisher's RSA public key in .NET's XML form, shipped beside the launcher;
+        // launcher/manifest.sig holds its SHA-256 signature of launcher/manifest.txt.
+        public static string KeyFile = Path.Combine(Paths.ExeDir, "launcher_key.xml");
 
         public Updater(string baseUrl)
         {
@@ -329,7 +334,16 @@ namespace IxlaVan
         {
             Pending.Clear();
             string manifest;
-            using (var wc = new WebClient()) { wc.Encoding = Encoding.UTF8; manifest = wc.DownloadString(baseUrl + "launcher/manifest.txt"); }
+            byte[] data, sig;
+            using (var wc = new WebClient()) { data = wc.DownloadData(baseUrl + "launcher/manifest.txt"); sig = wc.DownloadData(baseUrl + "launcher/manifest.sig"); }
+            // The manifest and the files come over plain HTTP: its hashes are trusted only
+            // when the publisher's key has signed it.
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(File.ReadAllText(KeyFile));
+                if (!rsa.VerifyData(data, "SHA256", sig)) throw new CryptographicException("The update manifest is not signed by the publisher.");
+            }
+            using (var sr = new StreamReader(new MemoryStream(data), Encoding.UTF8)) manifest = sr.ReadToEnd();
             var entries = new List<ManifestEntry>();
             foreach (string l in manifest.Split('\n'))
             {

@@ -34,9 +34,9 @@ namespace IxlaVan {
                                     g.FillPath(sb, gp);
                             }
                         }
-                        // The offset wraps at twice the width, matching the gradient rectangle's
-                        // width, so the flip-tiled gradient scrolls without a jump.
-                        float shift = (float)((phase * 20) % (b.Width * 2f));
+                        // The offset wraps at four widths, the period of the flip-tiled gradient
+                        // (a rectangle twice the width and its mirror), so it scrolls without a jump.
+                        float shift = (float)((phase * 20) % (b.Width * 4f));
                         using (LinearGradientBrush br = new LinearGradientBrush(new RectangleF(b.X - shift, b.Y, b.Width * 2f, b.Height), Theme.Teal, Theme.Gold, 0f)) {
                             // TileFlipX mirrors each repeat, so the shifted brush still covers the
                             // whole button.

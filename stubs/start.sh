@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # The launcher's start command with the stand-ins: builds the launcher and the
-# game-client stand-in, publishes the patch host's files and writes their
-# manifest, starts the patch host (127.0.0.2:80) and the game server
+# game-client stand-in, publishes the patch host's files and writes and signs
+# their manifest, starts the patch host (127.0.0.2:80) and the game server
 # (127.0.0.2:49119), runs the launcher with mono on $DISPLAY and stops both
 # servers when it exits. Logs go to $IXLAVAN_RUN/logs (default /tmp/ixlavan).
 set -eu
@@ -29,6 +29,13 @@ for r in data ltb dtx lto pk_ltb pk_dtx; do echo "stand-in game data $r" > "$fil
     printf '%s\t%s\t%s\n' "$(sha1sum "$f" | cut -d' ' -f1)" "$(stat -c %s "$f")" "$f"
   done
 } > "$www/launcher/manifest.txt"
+# The publisher's signature of the manifest, with a key made once; the launcher checks it
+# against the public key beside it, written in .NET's XML form.
+key=$run/publisher.pem
+[ -f "$key" ] || openssl genrsa -out "$key" 2048 2>/dev/null
+openssl dgst -sha256 -sign "$key" -out "$www/launcher/manifest.sig" "$www/launcher/manifest.txt"
+modulus=$(openssl rsa -in "$key" -noout -modulus | cut -d= -f2 | xxd -r -p | base64 -w0)
+printf '<RSAKeyValue><Modulus>%s</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>' "$modulus" > "$(dirname "$exe")/launcher_key.xml"
 
 # The distributor's setting, as LauncherConfig.Load reads it.
 ini=$(dirname "$exe")/launcher.ini

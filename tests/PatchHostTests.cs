@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security.Cryptography;
 using Xunit;
 
 namespace IxlaVan.Tests
@@ -45,6 +46,13 @@ namespace IxlaVan.Tests
                 Assert.Equal("new", File.ReadAllText(Path.Combine(Paths.Root, "old.rez")));
                 Assert.Equal(0, site.Count("launcher/files/same.rez"));
                 Assert.Equal("2.0", Updater.LocalVersion);
+
+                // A manifest that its signature does not match is refused before anything is fetched.
+                byte[] sig = File.ReadAllBytes(Path.Combine(site.Dir, "launcher/manifest.sig"));
+                site.Publish("2.1", "old.rez", "altered");
+                File.WriteAllBytes(Path.Combine(site.Dir, "launcher/manifest.sig"), sig);
+                Assert.Throws<CryptographicException>(() => new Updater(site.Url).Check(false, delegate { }));
+                Assert.Equal("new", File.ReadAllText(Path.Combine(Paths.Root, "old.rez")));
 
                 site.Publish("3.0", "../outside.rez", "x");
                 Assert.Throws<IOException>(() => new Updater(site.Url).Check(false, delegate { }));

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -43,6 +44,14 @@ namespace IxlaVan.Tests
         public readonly string Url;
         public readonly List<string> Requests = new List<string>();
         readonly HttpListener listener = new HttpListener();
+        static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(2048);
+
+        // The launcher trusts manifests signed by this test publisher's key.
+        static Site()
+        {
+            Updater.KeyFile = Path.Combine(Temp.Dir(), "launcher_key.xml");
+            File.WriteAllText(Updater.KeyFile, Key.ToXmlString(false));
+        }
 
         public Site()
         {
@@ -78,7 +87,7 @@ namespace IxlaVan.Tests
 
         public void Add(string path, string text) { Temp.Write(Path.Combine(Dir, path), text); }
 
-        // launcher/manifest.txt for the given client files, each published under launcher/files/.
+        // launcher/manifest.txt and its signature for the given client files, each published under launcher/files/.
         public void Publish(string version, params string[] pathAndText)
         {
             string manifest = "#version " + version + "\n";
@@ -93,6 +102,7 @@ namespace IxlaVan.Tests
                 }
             }
             Add("launcher/manifest.txt", manifest);
+            File.WriteAllBytes(Path.Combine(Dir, "launcher/manifest.sig"), Key.SignData(Encoding.UTF8.GetBytes(manifest), "SHA256"));
         }
 
         public int Count(string path)
