@@ -183,8 +183,8 @@ namespace IxlaVan
                 motes.Add(new Mote
                 {
                     X = (float)rnd.NextDouble() * LW, Y = (float)rnd.NextDouble() * LH,
-                    R = (float)rnd.NextDouble() * 1.8f + 0.4f, Vx = 0, Vy = -((float)rnd.NextDouble() * 0.35f + 0.05f),
-                    P = (float)rnd.NextDouble() * 6.3f,
+                    Radius = (float)rnd.NextDouble() * 1.8f + 0.4f, Vx = 0, Vy = -((float)rnd.NextDouble() * 0.35f + 0.05f),
+                    Phase = (float)rnd.NextDouble() * 6.3f,
                 });
 
             backdrop = new Bitmap(LW, LH);
@@ -363,7 +363,7 @@ namespace IxlaVan
                 // Damping plus a constant upward pull, so motes keep rising after the cursor
                 // pushes them.
                 m.Vy = m.Vy * 0.96f - 0.008f;
-                m.X += m.Vx; m.Y += m.Vy; m.P += 0.05f;
+                m.X += m.Vx; m.Y += m.Vy; m.Phase += 0.05f;
                 // Motes leaving the top are reborn below the bottom at a random x; horizontal
                 // exits wrap to the other side.
                 if (m.Y < -10) { m.Y = LH + 10; m.X = (float)rnd.NextDouble() * LW; m.Vy = -0.2f; }
@@ -431,10 +431,10 @@ namespace IxlaVan
             // firefly motes
             foreach (Mote m in motes)
             {
-                float a = 0.45f + 0.55f * (float)Math.Sin(m.P);
+                float a = 0.45f + 0.55f * (float)Math.Sin(m.Phase);
                 Color col = a > 0.7f ? Theme.Gold : Color.FromArgb(120, 240, 230);
                 using (SolidBrush b = new SolidBrush(Color.FromArgb((int)(60 + 150 * a), col)))
-                    g.FillEllipse(b, m.X - m.R, m.Y - m.R, m.R * 2 * (1 + a * 0.5f), m.R * 2 * (1 + a * 0.5f));
+                    g.FillEllipse(b, m.X - m.Radius, m.Y - m.Radius, m.Radius * 2 * (1 + a * 0.5f), m.Radius * 2 * (1 + a * 0.5f));
             }
 
             using (Pen sep = new Pen(Color.FromArgb(70, 90, 200, 190))) g.DrawLine(sep, 0, 62, LW, 62);
