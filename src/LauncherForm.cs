@@ -415,7 +415,7 @@ namespace IxlaVan
         {
             Graphics g = e.Graphics;
             // All drawing uses logical 980x620 coordinates; mouse input is divided back by scale
-            // in L.
+            // in ToLogical.
             g.ScaleTransform(scale, scale);
             Render(g);
         }
@@ -586,7 +586,7 @@ namespace IxlaVan
 
         // ---------------------------------------------------------- input
 
-        PointF L(Point p) { return new PointF(p.X / scale, p.Y / scale); }
+        PointF ToLogical(Point p) { return new PointF(p.X / scale, p.Y / scale); }
 
         UiButton HitButton(PointF p)
         {
@@ -622,7 +622,7 @@ namespace IxlaVan
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
-            PointF p = L(e.Location);
+            PointF p = ToLogical(e.Location);
             mouse = p;
             if (e.Button == MouseButtons.Left && dragging)
             {
@@ -651,7 +651,7 @@ namespace IxlaVan
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            PointF p = L(e.Location);
+            PointF p = ToLogical(e.Location);
             UiButton b = HitButton(p);
             // An enabled button captures the press; the click fires on release only if the pointer
             // is still inside it.
@@ -672,7 +672,7 @@ namespace IxlaVan
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
-            PointF p = L(e.Location);
+            PointF p = ToLogical(e.Location);
             dragging = false;
             foreach (UiButton b in buttons)
                 if (b.Down) { b.Down = false; if (b.Bounds.Contains(p) && b.Enabled && b.Click != null) b.Click(); }
@@ -682,12 +682,12 @@ namespace IxlaVan
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
         {
-            if (HitServer(L(e.Location)) >= 0 && btnPlay.Enabled) Play();
+            if (HitServer(ToLogical(e.Location)) >= 0 && btnPlay.Enabled) Play();
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)
         {
-            if (!newsPanel.Contains(L(e.Location))) return;
+            if (!newsPanel.Contains(ToLogical(e.Location))) return;
             int total = 0;
             foreach (NewsItem n in news) total += 28;
             // Each wheel notch (Delta 120) scrolls 30 logical pixels; the offset is clamped
