@@ -471,7 +471,7 @@ namespace IxlaVan
 
             PaintNews(g);
             PaintServers(g);
-            foreach (UiButton b in buttons) b.Paint(g, b.Kind == ButtonKind.Primary ? fPlay : (b.Kind == ButtonKind.Link && b.Bounds.Y < 60 ? fBtn : fBtn), phase);
+            foreach (UiButton b in buttons) b.Paint(g, b.Kind == ButtonKind.Primary ? fPlay : fBtn, phase);
             PaintBottom(g);
         }
 
