@@ -381,10 +381,8 @@ namespace IxlaVan
 
             const float linkW = 84;
             float x = 330;
-            foreach (string t in new[] { "Account", "Register", "Website", "Folder" })
+            foreach (string label in new[] { "Account", "Register", "Website", "Folder" })
             {
-                string label = t;
-                // label is copied per iteration so each delegate keeps its own link name.
                 Add(new RectangleF(x, 18, linkW, 30), label, ButtonKind.Link, null, delegate
                 {
                     if (label == "Account") OpenUrl(cfg.BaseUrl + "account.php");
