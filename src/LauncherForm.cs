@@ -686,8 +686,7 @@ namespace IxlaVan
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             if (!newsPanel.Contains(ToLogical(e.Location))) return;
-            int total = 0;
-            foreach (NewsItem n in news) total += 28;
+            int total = news.Count * 28;
             // Each wheel notch (Delta 120) scrolls 30 logical pixels; the offset is clamped
             // between 0 and the content height minus the visible height, so a short list never
             // scrolls at all.
