@@ -10,7 +10,7 @@ namespace IxlaVan
     // small relay on 127.0.0.1 forwards the game port to the patch host.
     static class GameTunnel
     {
-        const int GamePort = 49119;
+        public const int GamePort = 49119;
         static readonly TimeSpan IdleLimit = TimeSpan.FromMinutes(1);
 
         // Called on every paint: string checks only, no lookups.

@@ -108,8 +108,8 @@ namespace IxlaVan
             // check start, so the picture is the same every time.
             if (snapshot) // deterministic fake data for the screenshot
             {
-                servers.Add(new GameServer { Name = "Zu Online", Ip = cfg.ServerHost, Port = 49119, PingMs = 2 });
-                servers.Add(new GameServer { Name = "Zu Online 2", Ip = cfg.ServerHost, Port = 49119, PingMs = -2 });
+                servers.Add(new GameServer { Name = "Zu Online", Ip = cfg.ServerHost, Port = GameTunnel.GamePort, PingMs = 2 });
+                servers.Add(new GameServer { Name = "Zu Online 2", Ip = cfg.ServerHost, Port = GameTunnel.GamePort, PingMs = -2 });
                 news.Add(new NewsItem { Header = true, Text = "Patch notes" });
                 news.Add(new NewsItem { Date = "10-05", Text = "New launcher in the style of the website" });
                 news.Add(new NewsItem { Date = "10-05", Text = "Item names translated to English", Url = "x" });
@@ -742,7 +742,7 @@ namespace IxlaVan
                     // loopback when the configured host needs the tunnel, otherwise at the host
                     // itself.
                     string local = GameTunnel.Needed(cfg.ServerHost, "127.0.0.1") ? "127.0.0.1" : cfg.ServerHost;
-                    servers = s ?? new List<GameServer> { new GameServer { Name = "Zu Online", Ip = local, Port = 49119 } };
+                    servers = s ?? new List<GameServer> { new GameServer { Name = "Zu Online", Ip = local, Port = GameTunnel.GamePort } };
                     // The saved selection may point past a shorter list; reset it so
                     // servers[cfg.SelectedServer] stays in range.
                     if (cfg.SelectedServer >= servers.Count) cfg.SelectedServer = 0;
