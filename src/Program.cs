@@ -54,7 +54,7 @@ namespace IxlaVan
 
         static string ResolveRoot()
         {
-            string dir = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
+            string dir = Path.GetDirectoryName(Application.ExecutablePath);
             if (Installer.ClientPresent(dir)) return dir;
             string saved = Installer.SavedInstallDir();
             return (saved != null && Installer.ClientPresent(saved)) ? saved : dir;

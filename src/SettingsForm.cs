@@ -284,7 +284,7 @@ namespace IxlaVan
             // written above, so the chosen resolution is only kept for windowed play.
             if (rbFull.Checked)
             {
-                System.Drawing.Rectangle b = Screen.PrimaryScreen.Bounds;
+                Rectangle b = Screen.PrimaryScreen.Bounds;
                 ini.Set("display", "ScreenWidth", b.Width.ToString());
                 ini.Set("display", "ScreenHeight", b.Height.ToString());
             }
