@@ -21,12 +21,12 @@ namespace IxlaVan.Tests
         {
             Assert.NotNull(GameTunnel.Ensure("127.0.0.3", "http://127.0.0.3/", delegate { }));
 
-            TcpListener game = new TcpListener(IPAddress.Parse("127.0.0.2"), 49119);
+            TcpListener game = new TcpListener(IPAddress.Parse("127.0.0.2"), GameTunnel.GamePort);
             game.Start();
             try
             {
                 Assert.Null(GameTunnel.Ensure("127.0.0.2", "http://127.0.0.2/", delegate { }));
-                using (TcpClient client = new TcpClient("127.0.0.1", 49119))
+                using (TcpClient client = new TcpClient("127.0.0.1", GameTunnel.GamePort))
                 {
                     game.AcceptTcpClient().Close();   // Ensure's own check of the game port
                     TcpClient server = game.AcceptTcpClient();
